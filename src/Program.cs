@@ -15,7 +15,7 @@ namespace RaldeFen
 {
     class Program
     {
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
             var app = new CommandLineApplication(false);
             {
@@ -73,11 +73,11 @@ namespace RaldeFen
                     }
                     if (!mutexOwned)
                     {
-                        return;
+                        return 0;
                     }
                     // Commands run only while the mutex is held, so the config dialog and printing
                     // never overlap with another copy.
-                    app.Execute(args);
+                    return app.Execute(args);
                 }
                 finally
                 {
