@@ -91,8 +91,8 @@ namespace RaldeFen
 
         static int configCommand(string inputPath, string outputPath)
         {
-            var settin = new System.Windows.Forms.PrintDialog();
-            settin.Document = new PrintDocument();
+            var printDialog = new System.Windows.Forms.PrintDialog();
+            printDialog.Document = new PrintDocument();
 
             // With no input file the dialog starts from the system defaults; a load failure has
             // already printed its message and yields null.
@@ -103,33 +103,33 @@ namespace RaldeFen
             }
             // Settings are copied in before showing the dialog so the user edits the loaded values
             // rather than the defaults.
-            settin.PrinterSettings.PrinterName = config.PrinterName;
-            settin.Document.DefaultPageSettings.PaperSize = config.PaperSize;
-            settin.Document.DefaultPageSettings.Landscape = config.Landscape;
-            settin.Document.DefaultPageSettings.Margins = config.Margins;
-            settin.Document.DefaultPageSettings.PaperSource = config.PaperSource;
-            settin.Document.DefaultPageSettings.PrinterResolution = config.PrinterResolution;
-            settin.PrinterSettings.Copies = config.Copies;
-            settin.PrinterSettings.Collate = config.Collate;
-            settin.Document.DefaultPageSettings.Color = config.Color;
-            settin.PrinterSettings.Duplex = config.Duplex;
-            settin.PrinterSettings.PrintToFile = config.PrintToFile;
+            printDialog.PrinterSettings.PrinterName = config.PrinterName;
+            printDialog.Document.DefaultPageSettings.PaperSize = config.PaperSize;
+            printDialog.Document.DefaultPageSettings.Landscape = config.Landscape;
+            printDialog.Document.DefaultPageSettings.Margins = config.Margins;
+            printDialog.Document.DefaultPageSettings.PaperSource = config.PaperSource;
+            printDialog.Document.DefaultPageSettings.PrinterResolution = config.PrinterResolution;
+            printDialog.PrinterSettings.Copies = config.Copies;
+            printDialog.PrinterSettings.Collate = config.Collate;
+            printDialog.Document.DefaultPageSettings.Color = config.Color;
+            printDialog.PrinterSettings.Duplex = config.Duplex;
+            printDialog.PrinterSettings.PrintToFile = config.PrintToFile;
 
             // Cancelling the dialog still returns 0 and writes nothing; a file is written only
             // after OK and only when an output path was given.
-            if (settin.ShowDialog() == DialogResult.OK)
+            if (printDialog.ShowDialog() == DialogResult.OK)
             {
-                config.PrinterName = settin.PrinterSettings.PrinterName;
-                config.PaperSize = settin.Document.DefaultPageSettings.PaperSize;
-                config.Landscape = settin.Document.DefaultPageSettings.Landscape;
-                config.Margins = settin.Document.DefaultPageSettings.Margins;
-                config.PaperSource = settin.Document.DefaultPageSettings.PaperSource;
-                config.PrinterResolution = settin.Document.DefaultPageSettings.PrinterResolution;
-                config.Copies = settin.PrinterSettings.Copies;
-                config.Collate = settin.PrinterSettings.Collate;
-                config.Color = settin.Document.DefaultPageSettings.Color;
-                config.Duplex = settin.PrinterSettings.Duplex;
-                config.PrintToFile = settin.PrinterSettings.PrintToFile;
+                config.PrinterName = printDialog.PrinterSettings.PrinterName;
+                config.PaperSize = printDialog.Document.DefaultPageSettings.PaperSize;
+                config.Landscape = printDialog.Document.DefaultPageSettings.Landscape;
+                config.Margins = printDialog.Document.DefaultPageSettings.Margins;
+                config.PaperSource = printDialog.Document.DefaultPageSettings.PaperSource;
+                config.PrinterResolution = printDialog.Document.DefaultPageSettings.PrinterResolution;
+                config.Copies = printDialog.PrinterSettings.Copies;
+                config.Collate = printDialog.PrinterSettings.Collate;
+                config.Color = printDialog.Document.DefaultPageSettings.Color;
+                config.Duplex = printDialog.PrinterSettings.Duplex;
+                config.PrintToFile = printDialog.PrinterSettings.PrintToFile;
                 if (!string.IsNullOrEmpty(outputPath))
                 {
                     if (!writeConfigFile(outputPath, config)) // fail
