@@ -267,20 +267,20 @@ namespace RaldeFen
         /// </summary>
         public PrintConfig()
         {
-            var printerSettins = new PrinterSettings();
+            var printerSettings = new PrinterSettings();
             var pageSettings = new PageSettings();
 
-            this.PrinterName = printerSettins.PrinterName;
+            this.PrinterName = printerSettings.PrinterName;
             this.PaperSize = pageSettings.PaperSize;
             this.Landscape = pageSettings.Landscape;
             this.Margins = pageSettings.Margins;
             this.PaperSource = pageSettings.PaperSource;
             this.PrinterResolution = pageSettings.PrinterResolution;
-            this.Copies = printerSettins.Copies;
-            this.Collate = printerSettins.Collate;
+            this.Copies = printerSettings.Copies;
+            this.Collate = printerSettings.Collate;
             this.Color = pageSettings.Color;
-            this.Duplex = printerSettins.Duplex;
-            this.PrintToFile = printerSettins.PrintToFile;
+            this.Duplex = printerSettings.Duplex;
+            this.PrintToFile = printerSettings.PrintToFile;
         }
     }
 }
